@@ -1575,7 +1575,7 @@ namespace DragonBorn
             if (m_passiveFxTimer > 0f) return;
             m_passiveFxTimer = 1.5f;
             MorphFx.Pulse(transform.position + Vector3.up * 0.3f, d.FxColor, d.FxColor2,
-                d.AuraRadius * 0.6f * m_puppet.SizeMul, 26);
+                d.AuraRadius * 0.6f * m_puppet.SizeMul, 26, false);
         }
 
         // ============================================================

@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using DragonBorn.Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DragonBorn.Tests
+{
+    // One example world in a folder of its own, with what it prints kept for the test.
+    public sealed class Game : IDisposable
+    {
+        private readonly StringWriter m_out = new StringWriter();
+        private readonly TextWriter m_old = System.Console.Out;
+
+        public World World { get; }
+        public string Dir { get; }
+        public Player Player { get { return World.Player; } }
+        public DragonPlayer Dragon { get { return Player.GetComponent<DragonPlayer>(); } }
+        public string Output { get { return m_out.ToString(); } }
+        public static string ConfigFile { get { return Path.Combine("BepInEx", "config", "lanvoria.dragonborn.cfg"); } }
+
+        public Game(string config = null, bool headless = false)
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "dragonborn-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
+            Directory.SetCurrentDirectory(Dir);
+            if (config != null) File.WriteAllText(ConfigFile, config);
+            System.Console.SetOut(m_out);
+            World = new World(headless);
+        }
+
+        public Game Run(params string[] lines)
+        {
+            foreach (string line in lines) World.Run(line);
+            return this;
+        }
+
+        // What was printed since the last call.
+        public string Take()
+        {
+            string s = m_out.ToString();
+            m_out.GetStringBuilder().Clear();
+            return s;
+        }
+
+        public void Dispose()
+        {
+            System.Console.SetOut(m_old);
+            StandIn.Reset();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            Directory.Delete(Dir, true);
+        }
+    }
+}

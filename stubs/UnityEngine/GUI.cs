@@ -76,13 +76,19 @@ namespace UnityEngine
         private static string s_lastLabel;
         private static bool s_used;
         private static readonly List<string> s_lines = new List<string>();
-        private static readonly List<bool> s_groups = new List<bool>(); // per open group: horizontal with a line started
+        private static readonly List<Group> s_groups = new List<Group>();
+
+        // A layout group: horizontal ones keep their items on one line.
+        private sealed class Group
+        {
+            public bool Horizontal, Open;
+            public int Items, StartLines;
+        }
 
         internal static void BeginPass()
         {
             s_lines.Clear();
             s_groups.Clear();
-            s_horizontal.Clear();
             s_lastLabel = null;
             s_used = false;
         }
@@ -97,32 +103,31 @@ namespace UnityEngine
 
         private static string Plain(string text) { return Regex.Replace(text ?? "", "<[^>]+>", "").Trim(); }
 
-        // A drawn item joins the line of the horizontal group it is in, or starts a new line.
+        // An item joins the open line of its horizontal group (a vertical group's first item joins the
+        // line of the horizontal group around it); anything else starts a new line.
         internal static void Record(string item)
         {
-            int top = s_groups.Count - 1;
-            if (top >= 0 && s_groups[top] && s_lines.Count > 0) s_lines[s_lines.Count - 1] += "  " + item;
-            else
-            {
-                s_lines.Add(item);
-                if (top >= 0 && s_horizontal[top]) s_groups[top] = true;
-            }
+            Group g = s_groups.Count > 0 ? s_groups[s_groups.Count - 1] : null;
+            Group parent = s_groups.Count > 1 ? s_groups[s_groups.Count - 2] : null;
+            bool join = g != null && (g.Horizontal ? g.Open : g.Items == 0 && parent != null && parent.Horizontal && parent.Open);
+            if (join && s_lines.Count > 0) s_lines[s_lines.Count - 1] += "  " + item;
+            else s_lines.Add(item);
+            if (g == null) return;
+            g.Items++;
+            g.Open |= g.Horizontal;
         }
-
-        private static readonly List<bool> s_horizontal = new List<bool>();
 
         internal static void BeginGroup(bool horizontal)
         {
-            s_groups.Add(false);
-            s_horizontal.Add(horizontal);
+            s_groups.Add(new Group { Horizontal = horizontal, StartLines = s_lines.Count });
         }
 
         internal static void EndGroup()
         {
             if (s_groups.Count == 0) return;
+            Group child = s_groups[s_groups.Count - 1];
             s_groups.RemoveAt(s_groups.Count - 1);
-            s_horizontal.RemoveAt(s_horizontal.Count - 1);
-            if (s_groups.Count > 0) s_groups[s_groups.Count - 1] = false;
+            if (s_groups.Count > 0 && s_lines.Count > child.StartLines) s_groups[s_groups.Count - 1].Open = false;
         }
 
         internal static void Label(string text)

@@ -154,10 +154,12 @@ namespace DragonBorn.Example
             }
         }
 
+        // The frame that takes the input, and one more that shows its result.
         private void Input(string what)
         {
             Step(1);
             if (!StandIn.LastInputUsed) System.Console.WriteLine("Nothing on screen answers '" + what + "'");
+            Step(1);
         }
 
         private static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
@@ -171,7 +173,13 @@ namespace DragonBorn.Example
             int form = p.m_nview.GetZDO().GetInt(s_form, 0);
             sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "form: {0}  health: {1:0.#}/{2:0.#}  stamina: {3:0.#}/{4:0.#}",
                 form == 0 ? "viking" : ((DragonId)form).ToString(), p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina()));
-            sb.AppendLine("position: " + p.transform.position + "  velocity: " + p.m_body.linearVelocity);
+            string model = "viking";
+            for (int i = 0; i < p.transform.childCount; i++)
+            {
+                GameObject child = p.transform.GetChild(i).gameObject;
+                if (child.activeSelf && child.GetComponentInChildren<Animator>() != null) model = child.name;
+            }
+            sb.AppendLine("model: " + model + "  position: " + p.transform.position + "  velocity: " + p.m_body.linearVelocity);
             var effects = new List<string>();
             foreach (StatusEffect se in p.GetSEMan().m_statusEffects)
             {

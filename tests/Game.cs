@@ -21,14 +21,26 @@ namespace DragonBorn.Tests
         public string Output { get { return m_out.ToString(); } }
         public static string ConfigFile { get { return Path.Combine("BepInEx", "config", "lanvoria.dragonborn.cfg"); } }
 
-        public Game(string config = null, bool headless = false)
+        public Game(string config = null, bool welcomed = true)
         {
             Dir = Path.Combine(Path.GetTempPath(), "dragonborn-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
             Directory.SetCurrentDirectory(Dir);
             if (config != null) File.WriteAllText(ConfigFile, config);
             System.Console.SetOut(m_out);
-            World = new World(headless);
+            World = new World(false);
+            if (welcomed) DragonStore.SetWelcomed(Player);
+        }
+
+        public Character Spawn(string prefab, float x, float z)
+        {
+            return World.Spawn(prefab, x, z).GetComponent<Character>();
+        }
+
+        // The live objects of this name.
+        public static GameObject[] Find(string name)
+        {
+            return Array.FindAll(Resources.FindObjectsOfTypeAll<GameObject>(), o => o.name == name && o.activeInHierarchy);
         }
 
         public Game Run(params string[] lines)

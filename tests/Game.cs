@@ -37,6 +37,15 @@ namespace DragonBorn.Tests
             return World.Spawn(prefab, x, z).GetComponent<Character>();
         }
 
+        // A greydwarf with 1000 health, to count the damage it takes.
+        public Character Dummy(float x, float z)
+        {
+            Character c = Spawn("Greydwarf", x, z);
+            c.SetMaxHealth(1000f, false);
+            c.SetHealth(1000f);
+            return c;
+        }
+
         // The live objects of this name.
         public static GameObject[] Find(string name)
         {

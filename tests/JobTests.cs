@@ -11,14 +11,6 @@ namespace DragonBorn.Tests
     // One test for each job of the plug-in, run through the example as a player runs it.
     public class JobTests
     {
-        private static Character Dummy(Game g, float x, float z)
-        {
-            Character c = g.Spawn("Greydwarf", x, z);
-            c.SetMaxHealth(1000f, false);
-            c.SetHealth(1000f);
-            return c;
-        }
-
         private static bool Trigger(GameObject model, string name)
         {
             return model.GetComponentInChildren<Animator>().GetBool(Animator.StringToHash(name));
@@ -41,7 +33,7 @@ namespace DragonBorn.Tests
         {
             using var g = new Game("[1 - Controls]\nTransform key = J\nMenu scale = 9\n[3 - Balance]\nDamage multiplier = 2\n"
                                    + "[4 - Effects]\nTransformation effect = false\n[5 - Model - Drake]\nModel scale = 0.5\n");
-            Character target = Dummy(g, 0f, 10f);
+            Character target = g.Dummy(0f, 10f);
             g.Run("tap G", "wait 0.5");
             Assert.Equal(DragonId.None, g.Dragon.Dragon);
             g.Run("tap J", "wait 0.5");
@@ -83,8 +75,10 @@ namespace DragonBorn.Tests
         {
             using var g = new Game();
             g.Player.SetHealth(20f);
+            float vikingCamera = GameCamera.instance.transform.position.y;
             g.Run("tap G", "wait 0.1");
             Assert.Contains("[Center] You become a Frost Drake!", g.Output);
+            Assert.Contains("[TopLeft] Drake - LMB: Frost spit, hold RMB: Frost breath, MMB: Dragon roar", g.Output);
             Assert.Contains(g.Player.GetSEMan().m_statusEffects, s => s.m_name == "Frost Drake");
             Assert.Equal(50f, g.Player.GetMaxHealth());
             Assert.Equal(40f, g.Player.GetHealth(), 3);
@@ -95,6 +89,14 @@ namespace DragonBorn.Tests
             Assert.All(g.Player.m_visual.GetComponentsInChildren<Renderer>(), r => Assert.True(r.forceRenderingOff));
             Assert.NotEmpty(Game.Find("DragonBorn_TransformFx"));
             Assert.NotEmpty(Game.Find("sfx_GP_Moder(Clone)"));
+            g.Run("wait 3.1");
+            Assert.Empty(Game.Find("DragonBorn_TransformFx"));
+            Assert.NotEqual(vikingCamera, GameCamera.instance.transform.position.y, 1);
+            Assert.Equal(50f, g.Player.GetMaxHealth());
+            var form = (SE_Stats)g.Player.GetSEMan().m_statusEffects.Find(s => s.m_name == "Frost Drake");
+            Assert.Equal(3f, form.m_addArmor);
+            Assert.Equal(-1f, form.m_fallDamageModifier);
+            Assert.Contains(form.m_mods, m => m.m_type == HitData.DamageType.Frost && m.m_modifier == HitData.DamageModifier.Immune);
 
             g.Run("tap G", "wait 0.1");
             Assert.Contains("[TopLeft] You return to your viking shape.", g.Output);
@@ -122,6 +124,7 @@ namespace DragonBorn.Tests
             g.Run("globalkey defeated_eikthyr", "wait 5.5", "tap G", "wait 0.1", "tap G", "wait 0.1");
             Assert.Equal(25f + 110f * 1.5f, g.Player.GetMaxHealth(), 2);
             Assert.Equal(1, g.Output.Split("awakens in your blood: Moder").Length - 1);
+            Assert.Equal(1, g.Output.Split("Moder - LMB: Ice barrage").Length - 1);
         }
 
         [Fact]
@@ -135,6 +138,8 @@ namespace DragonBorn.Tests
             Assert.Contains("DRAKE  Frost Drake", StandIn.ScreenText);
             Assert.True(Cursor.visible);
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
+            Assert.False(g.Player.TakeInput());
+            Assert.False(g.Player.GetComponent<PlayerController>().TakeInput());
             g.Run("press W", "wait 0.5", "release W", "click Moder");
             Assert.Equal(0f, g.Player.transform.position.z, 2);
             Assert.Contains("[Defeat The Elder to unlock]  [Colors]  [Close]", StandIn.ScreenText);
@@ -191,7 +196,7 @@ namespace DragonBorn.Tests
         public void Job09_ThePrimaryAttackSpitsFrostForStaminaWithACooldown()
         {
             using var g = new Game();
-            Character target = Dummy(g, 0f, 10f);
+            Character target = g.Dummy(0f, 10f);
             g.Run("tap G", "wait 0.5", "tap Mouse0");
             Assert.Equal(44f, g.Player.GetStamina(), 1);
             g.Run("tap Mouse0", "wait 1");
@@ -202,7 +207,7 @@ namespace DragonBorn.Tests
         public void Job10_HeldBreathHurtsInFrontEachQuarterSecondForStamina()
         {
             using var g = new Game();
-            Character target = Dummy(g, 0f, 6f);
+            Character target = g.Dummy(0f, 6f);
             g.Run("tap G", "wait 0.5", "press Mouse1", "wait 1", "release Mouse1", "wait 0.5");
             Assert.Equal(1000f - 4 * 18f * 0.25f, target.GetHealth(), 2);
             Assert.InRange(g.Player.GetStamina(), 39f, 41f);
@@ -212,8 +217,8 @@ namespace DragonBorn.Tests
         public void Job11_TheRoarStaggersAndHurtsAroundThenGivesFuryAndACooldown()
         {
             using var g = new Game();
-            Character near = Dummy(g, 0f, 6f);
-            Character far = Dummy(g, 0f, 12f);
+            Character near = g.Dummy(0f, 6f);
+            Character far = g.Dummy(0f, 12f);
             g.Run("tap G", "wait 0.5", "tap Mouse2", "wait 0.1");
             Assert.True(near.IsStaggering());
             Assert.Equal(1000f - 2f * 1.25f, near.GetHealth(), 2);
@@ -245,7 +250,7 @@ namespace DragonBorn.Tests
         public void Job13_TheDiveBombBlastsWhereItLands()
         {
             using var g = new Game();
-            Character target = Dummy(g, 2.5f, 6f);
+            Character target = g.Dummy(2.5f, 6f);
             g.Run("tap G", "wait 0.5", "tap Space", "wait 0.3", "tap Space", "press Space", "wait 1", "release Space", "look 0 -60", "tap Mouse2", "wait 1.5");
             Assert.False(g.Dragon.IsFlying);
             Assert.Equal(0f, g.Player.transform.position.y, 1);
@@ -256,7 +261,7 @@ namespace DragonBorn.Tests
         public void Job14_TheAuraHurtsAroundTheDragonAndDragonBloodIsAlwaysOn()
         {
             using var g = new Game();
-            Character near = Dummy(g, 0f, 3f);
+            Character near = g.Dummy(0f, 3f);
             g.Run("wait 1.1");
             StatusEffect blood = Assert.Single(g.Player.GetSEMan().m_statusEffects);
             Assert.Equal("Dragon blood", blood.m_name);
@@ -284,7 +289,7 @@ namespace DragonBorn.Tests
             using var g = new Game();
             Assert.Equal("Dragon", Localization.m_instance.m_translations[DragonSkill.LocKey]);
             Assert.True(g.Player.m_skills.IsSkillValid(DragonSkill.Type));
-            Dummy(g, 0f, 6f);
+            g.Dummy(0f, 6f);
             g.Run("tap G", "wait 0.5", "press Mouse1", "wait 2", "release Mouse1");
             Assert.Contains("[TopLeft] Skill improved Dragon: 1", g.Output);
             Assert.Equal(1f, DragonSkill.Level(g.Player), 3);
@@ -322,8 +327,9 @@ namespace DragonBorn.Tests
             Assert.Equal(0.75f * 1.1f, model.transform.localScale.x, 3);
             Assert.All(peer.m_visual.GetComponentsInChildren<Renderer>(), r => Assert.True(r.forceRenderingOff));
 
-            g.Run("tap Mouse0", "press Mouse1", "wait 0.6");
+            g.Run("tap Mouse0", "wait 0.1");
             Assert.True(Trigger(model, "attack_spit"));
+            g.Run("press Mouse1", "wait 0.6");
             Assert.Equal(2, Game.Find("DragonBorn_Breath").Length);
             g.Run("release Mouse1", "wait 0.5", "tap Mouse2", "wait 0.1");
             Assert.True(Trigger(model, "taunt"));

@@ -9,14 +9,6 @@ namespace DragonBorn.Tests
     // The rules, branches and error paths the jobs rest on.
     public class RuleTests
     {
-        private static Character Dummy(Game g, float x, float z)
-        {
-            Character c = g.Spawn("Greydwarf", x, z);
-            c.SetMaxHealth(1000f, false);
-            c.SetHealth(1000f);
-            return c;
-        }
-
         [Fact]
         public void Creatures_PickEachAttackByTheItemNameHints()
         {
@@ -53,7 +45,7 @@ namespace DragonBorn.Tests
         public void Breath_HurtsOnlyInsideTheConeWithinRangeAndInSight()
         {
             using var g = new Game();
-            Character front = Dummy(g, 0f, 4f), behind = Dummy(g, 0f, -3f), beyond = Dummy(g, 0f, 11f), aside = Dummy(g, 4f, 4f), hidden = Dummy(g, 0f, 7f);
+            Character front = g.Dummy(0f, 4f), behind = g.Dummy(0f, -3f), beyond = g.Dummy(0f, 11f), aside = g.Dummy(4f, 4f), hidden = g.Dummy(0f, 7f);
             g.World.Spawn("woodwall", 0f, 5.5f);
             float dealt = Combat.BreathTick(g.Player, Dragons.Get(DragonId.Drake), g.Player.transform.position + Vector3.up * 1.2f, Vector3.forward, 0.25f);
             Assert.Equal(18f * 0.25f, dealt, 3);
@@ -174,7 +166,7 @@ namespace DragonBorn.Tests
                 Assert.Equal(0.5f, g.Player.m_skills.GetSkill(DragonSkill.Type).m_accumulator, 3);
             }
             using var off = new Game("[2 - Gameplay]\nDragon skill = false\n");
-            Character target = Dummy(off, 0f, 6f);
+            Character target = off.Dummy(0f, 6f);
             off.Run("console devcommands", "console dragonborn skill 40", "tap G", "wait 0.5", "press Mouse1", "wait 2");
             Assert.Contains("DragonBorn: the Dragon skill is disabled.", off.Output);
             Assert.True(target.GetHealth() < 1000f);
@@ -274,7 +266,7 @@ namespace DragonBorn.Tests
         {
             using var g = new Game();
             DragonStore.SetActive(g.Player, DragonId.Fader);
-            Character a = Dummy(g, 0f, 8f), b = Dummy(g, -8f, 0f);
+            Character a = g.Dummy(0f, 8f), b = g.Dummy(-8f, 0f);
             g.Run("globalkey defeated_fader", "tap G", "wait 0.5", "tap Mouse2", "wait 0.3");
             float roar = 2f * 1.5f * 1.25f;
             Assert.Equal(1000f - roar, a.GetHealth(), 2);

@@ -18,10 +18,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) > 0)
-            {
-                throw new ArgumentException("minValue is greater than maxValue.");
-            }
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -63,31 +59,13 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T>
     {
-        private readonly ConfigFile m_file;
-        private readonly AcceptableValueBase m_range;
-        private T m_value;
-
-        internal ConfigEntry(ConfigFile file, AcceptableValueBase range, T value)
+        // The value, clamped into the range if there is one.
+        internal ConfigEntry(AcceptableValueBase range, T value)
         {
-            m_file = file;
-            m_range = range;
-            m_value = Clamp(value);
+            Value = range == null ? value : (T)range.Clamp(value);
         }
 
-        public T Value
-        {
-            get { return m_value; }
-            set
-            {
-                m_value = Clamp(value);
-                m_file.Save();
-            }
-        }
-
-        private T Clamp(T value)
-        {
-            return m_range == null ? value : (T)m_range.Clamp(value);
-        }
+        public T Value { get; }
     }
 
     public class ConfigFile
@@ -96,7 +74,6 @@ namespace BepInEx.Configuration
         private sealed class Slot
         {
             public string Section, Key, Description, TypeName, DefaultText, RangeText;
-            public object Entry;
             public Func<string> ValueText;
         }
 
@@ -123,17 +100,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            foreach (Slot s in m_slots)
-            {
-                if (s.Section == section && s.Key == key)
-                {
-                    if (s.Entry is ConfigEntry<T> same)
-                    {
-                        return same;
-                    }
-                    throw new ArgumentException($"[{section}] {key} is already bound with another type.");
-                }
-            }
             T value = defaultValue;
             for (int i = 0; i < m_unbound.Count; i++)
             {
@@ -148,7 +114,7 @@ namespace BepInEx.Configuration
                 }
             }
             configDescription = configDescription ?? new ConfigDescription("", null);
-            var entry = new ConfigEntry<T>(this, configDescription.AcceptableValues, value);
+            var entry = new ConfigEntry<T>(configDescription.AcceptableValues, value);
             m_slots.Add(new Slot
             {
                 Section = section,
@@ -157,7 +123,6 @@ namespace BepInEx.Configuration
                 TypeName = typeof(T).Name,
                 DefaultText = ToText(defaultValue),
                 RangeText = configDescription.AcceptableValues?.ToDescriptionString(),
-                Entry = entry,
                 ValueText = () => ToText(entry.Value),
             });
             Save();
@@ -190,17 +155,13 @@ namespace BepInEx.Configuration
                 {
                     value = float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
                 }
-                else if (type.IsEnum)
+                else
                 {
                     value = Enum.Parse(type, text, true);
                 }
-                else
-                {
-                    value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-                }
                 return true;
             }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is InvalidCastException)
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
             {
                 return false;
             }

@@ -168,7 +168,6 @@ namespace UnityEngine
 
         public void SetFloat(int id, float value) { m_floats[id] = value; }
         public float GetFloat(int id) { return m_floats.TryGetValue(id, out float v) ? v : 0f; }
-        public bool isEmpty { get { return m_floats.Count == 0; } }
     }
 
     public class Texture : Object
@@ -191,7 +190,6 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) { m_pixels[y * width + x] = color; }
         public void SetPixels(Color[] colors) { colors.CopyTo(m_pixels, 0); }
-        public Color GetPixel(int x, int y) { return m_pixels[y * width + x]; }
         public void Apply() { }
     }
 

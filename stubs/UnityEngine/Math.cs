@@ -366,9 +366,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random s_rng = new System.Random(12345);
-
-        public static void InitState(int seed) { s_rng = new System.Random(seed); }
+        private static readonly System.Random s_rng = new System.Random(12345);
 
         public static float value { get { return (float)s_rng.NextDouble(); } }
 

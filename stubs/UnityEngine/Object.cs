@@ -392,9 +392,5 @@ namespace UnityEngine
             StandIn.Advance(co, this);
             return co;
         }
-
-        public void StopCoroutine(Coroutine routine) { m_coroutines.Remove(routine); }
-
-        public void StopAllCoroutines() { m_coroutines.Clear(); }
     }
 }

@@ -116,6 +116,8 @@ namespace DragonBorn.Tests
             Assert.Contains("No other dragon yet - Moder: Defeat The Elder to unlock.", g.Output);
             g.Run("globalkey defeated_gdking", "wait 5.5");
             Assert.Contains("[Center] A new dragon awakens in your blood: Moder!", g.Output);
+            g.Run("console dragonborn");
+            Assert.Contains("bosses defeated = 1 (dragon power x1.5)", g.Output);
             g.Run("press G", "wait 0.5", "release G", "wait 0.1");
             Assert.Contains("Your dragon: Moder - tap G to transform.", g.Output);
             g.Run("tap G", "wait 0.1");

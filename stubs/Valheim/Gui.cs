@@ -127,7 +127,7 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMouseCapture()
     {
-        bool free = Menu.IsVisible() || InventoryGui.IsVisible() || Console.IsVisible() || TextInput.IsVisible();
+        bool free = Player.GameWindowOpen();
         ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         Cursor.visible = free;
     }

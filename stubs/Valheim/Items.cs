@@ -189,9 +189,6 @@ public class SE_Stats : StatusEffect
 public class SEMan
 {
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    private readonly Character m_character;
-
-    public SEMan(Character character) { m_character = character; }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime)
     {

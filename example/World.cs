@@ -166,6 +166,22 @@ namespace DragonBorn.Example
 
         private static KeyCode Key(string s) { return (KeyCode)Enum.Parse(typeof(KeyCode), s, true); }
 
+        // The shown model: the active child with an Animator, its size and the hue on its skin.
+        private static string Model(Player p)
+        {
+            string model = "viking";
+            for (int i = 0; i < p.transform.childCount; i++)
+            {
+                GameObject child = p.transform.GetChild(i).gameObject;
+                if (!child.activeSelf || child.GetComponentInChildren<Animator>() == null) continue;
+                var block = new MaterialPropertyBlock();
+                child.GetComponentInChildren<SkinnedMeshRenderer>().GetPropertyBlock(block);
+                model = string.Format(CultureInfo.InvariantCulture, "{0}  size {1:0.00}  hue {2:+0.00;-0.00}",
+                    child.name, child.transform.localScale.x, block.GetFloat(Shader.PropertyToID("_Hue")));
+            }
+            return model;
+        }
+
         public string Status()
         {
             Player p = Player;
@@ -173,13 +189,7 @@ namespace DragonBorn.Example
             int form = p.m_nview.GetZDO().GetInt(s_form, 0);
             sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "form: {0}  health: {1:0.#}/{2:0.#}  stamina: {3:0.#}/{4:0.#}",
                 form == 0 ? "viking" : ((DragonId)form).ToString(), p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina()));
-            string model = "viking";
-            for (int i = 0; i < p.transform.childCount; i++)
-            {
-                GameObject child = p.transform.GetChild(i).gameObject;
-                if (child.activeSelf && child.GetComponentInChildren<Animator>() != null) model = child.name;
-            }
-            sb.AppendLine("model: " + model + "  position: " + p.transform.position + "  velocity: " + p.m_body.linearVelocity);
+            sb.AppendLine("model: " + Model(p) + "  position: " + p.transform.position + "  velocity: " + p.m_body.linearVelocity);
             var effects = new List<string>();
             foreach (StatusEffect se in p.GetSEMan().m_statusEffects)
             {
@@ -194,6 +204,7 @@ namespace DragonBorn.Example
             sb.AppendLine("skills: " + (skills.Count > 0 ? string.Join(", ", skills) : "none"));
             sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "camera distance: {0:0.0}  cursor: {1}",
                 GameCamera.instance.m_distance, Cursor.visible ? "free" : "locked"));
+            if (Peer != null) sb.AppendLine("another player sees: " + Model(Peer));
             foreach (GameObject go in m_spawned)
             {
                 if (go == null) continue;

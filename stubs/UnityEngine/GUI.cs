@@ -140,7 +140,7 @@ namespace UnityEngine
         {
             string plain = Plain(text);
             Record("[" + plain.Replace("\n", " - ") + "]");
-            if (s_click == null || (s_click != plain && s_click != plain.Split('\n')[0].Trim())) return false;
+            if (s_click == null || (s_click != plain && s_click != plain.Replace("\n", " - ") && s_click != plain.Split('\n')[0].Trim())) return false;
             s_click = null;
             s_used = true;
             return true;

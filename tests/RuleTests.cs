@@ -272,6 +272,10 @@ namespace DragonBorn.Tests
             Assert.Equal(1000f - roar, a.GetHealth(), 2);
             g.Run("wait 2.5");
             foreach (Character c in new[] { a, b }) Assert.True(c.GetHealth() <= 1000f - roar - 60f * 1.5f * 1.25f);
+            // The spots that fill the field keep 3.5 m or more from the dragon.
+            for (int i = 0; i < 20; i++)
+                foreach (Vector3 t in Combat.MeteorTargets(g.Player, 11f, 6))
+                    Assert.InRange(new Vector2(t.x, t.z).magnitude, 3.49f, 11.01f);
         }
 
         [Fact]

@@ -568,7 +568,7 @@ namespace DragonBorn
             while (targets.Count < count && guard++ < 40)
             {
                 Vector2 r = UnityEngine.Random.insideUnitCircle;
-                Vector3 pos = center + new Vector3(r.x, 0f, r.y) * Mathf.Lerp(3.5f, radius, r.magnitude);
+                Vector3 pos = center + new Vector3(r.x, 0f, r.y).normalized * Mathf.Lerp(3.5f, radius, r.magnitude);
                 pos = Ground(pos);
                 bool overlap = false;
                 foreach (Vector3 t in targets)

@@ -629,7 +629,7 @@ namespace DragonBorn
             m_globalCd = Mathf.Min(HoldTime, a.Cooldown);
             if (!m_flying) FaceDirection(Player.GetLookDir(), 360f);
 
-            m_nview.InvokeRPC(0L, RpcAct, 0, new ZPackage());
+            m_nview.InvokeRPC(0L, RpcAct, (int)Act.Primary, new ZPackage());
             m_pending.Add(new Pending
             {
                 Time = Time.time + a.HitDelay,
@@ -794,14 +794,14 @@ namespace DragonBorn
             pkg.Write(targets.Count);
             foreach (Vector3 t in targets)
                 pkg.Write(t);
-            m_nview.InvokeRPC(0L, RpcAct, 1, pkg);
+            m_nview.InvokeRPC(0L, RpcAct, (int)Act.Roar, pkg);
 
             int hits = Combat.Roar(Player, d);
             for (int i = 0; i < targets.Count; i++)
             {
                 m_pending.Add(new Pending
                 {
-                    Time = Time.time + Combat.MeteorDelay(i) + 0.6f,
+                    Time = Time.time + Combat.MeteorDelay(i) + Combat.MeteorFall,
                     Kind = 1,
                     Dragon = Dragon,
                     Pos = targets[i]
@@ -836,7 +836,7 @@ namespace DragonBorn
             m_gliding = false;
             m_diveStart = Time.time;
             SetZdoBool(ZDive, true);
-            m_nview.InvokeRPC(0L, RpcAct, 2, new ZPackage());
+            m_nview.InvokeRPC(0L, RpcAct, (int)Act.DiveStart, new ZPackage());
         }
 
         private void DiveImpact(DragonDef d, Vector3 point)
@@ -854,7 +854,7 @@ namespace DragonBorn
 
             var pkg = new ZPackage();
             pkg.Write(point);
-            m_nview.InvokeRPC(0L, RpcAct, 3, pkg);
+            m_nview.InvokeRPC(0L, RpcAct, (int)Act.DiveImpact, pkg);
 
             if (Combat.DiveImpact(Player, d, point) > 0)
                 DragonSkill.Raise(Player, 1f);
@@ -1221,7 +1221,7 @@ namespace DragonBorn
             for (int i = 0; i < count && i < 32; i++)
             {
                 Vector3 t = pkg.ReadVector3();
-                MorphFx.Meteor(t, Combat.MeteorDelay(i), 0.6f, d.FxColor, d.FxColor2, 1f, () => MeteorLanded(d, info, t));
+                MorphFx.Meteor(t, Combat.MeteorDelay(i), Combat.MeteorFall, d.FxColor, d.FxColor2, 1f, () => MeteorLanded(d, info, t));
             }
         }
 

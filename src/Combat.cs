@@ -443,7 +443,7 @@ namespace DragonBorn
             }
             dir.Normalize();
             float range = BreathRange(p, d);
-            float cos = Mathf.Tan(Mathf.Clamp(breath.HalfAngle, 1f, 70f) * Mathf.Deg2Rad);
+            float tan = Mathf.Tan(Mathf.Clamp(breath.HalfAngle, 1f, 70f) * Mathf.Deg2Rad);
             float mult = DamageMultiplier(p);
             float perTick = breath.Dps * tick * mult;
             float dealt = 0f;
@@ -458,7 +458,7 @@ namespace DragonBorn
                     continue;
                 }
                 Vector3 axis = origin + dir * Mathf.Max(0f, along);
-                if (Vector3.Distance(point, axis) > Mathf.Max(0f, along) * cos + 0.9f)
+                if (Vector3.Distance(point, axis) > Mathf.Max(0f, along) * tan + 0.9f)
                 {
                     continue;
                 }

@@ -167,10 +167,10 @@ namespace DragonBorn
                 f.m_root = new GameObject("DragonBorn_Breath");
                 float range = Mathf.Max(2f, b.Range * rangeScale);
                 float width = Mathf.Max(0.3f, b.Width);
-                float life = range / 0.55f;
+                float speed = range / 0.55f;
                 // Core stream.
                 f.m_core = MorphFx.MakeSystem(f.m_root.transform, "core", MorphFx.Glow, true, 90f, 0,
-                    new Vector2(0.55f * 0.85f, 0.55f * 1.05f), new Vector2(life * 0.85f, life * 1.05f),
+                    new Vector2(0.55f * 0.85f, 0.55f * 1.05f), new Vector2(speed * 0.85f, speed * 1.05f),
                     new Vector2(0.45f, 0.75f) * width, b.Color1, b.Color2, f.m_fire ? -0.2f : 0.05f,
                     ParticleSystemSimulationSpace.World, 240);
                 ConfigureStream(f.m_core, b.HalfAngle * 0.7f, 0.06f * width, 0.25f, 2.8f);
@@ -181,7 +181,7 @@ namespace DragonBorn
                     Color mc = f.m_fire ? new Color(0.22f, 0.22f, 0.2f, 0.35f) : new Color(0.85f, 0.93f, 1f, 0.22f);
                     Color mc2 = f.m_fire ? new Color(0.1f, 0.1f, 0.1f, 0.25f) : new Color(1f, 1f, 1f, 0.12f);
                     f.m_mist = MorphFx.MakeSystem(f.m_root.transform, "mist", mistMat ?? MorphFx.Glow, true, 28f, 0,
-                        new Vector2(0.8f, 1.1f), new Vector2(life * 0.55f, life * 0.75f),
+                        new Vector2(0.8f, 1.1f), new Vector2(speed * 0.55f, speed * 0.75f),
                         new Vector2(0.8f, 1.4f) * width, mc, mc2, f.m_fire ? -0.35f : 0.08f,
                         ParticleSystemSimulationSpace.World, 90);
                     ConfigureStream(f.m_mist, b.HalfAngle * 0.9f, 0.1f * width, 0.4f, 3.4f);

@@ -960,8 +960,8 @@ namespace DragonBorn
             move.y = 0f;
             float fwd = Vector3.Dot(move, flatFwd);
             Vector3 strafe = move - flatFwd * fwd;
-            Vector3 input2 = look * fwd + strafe;
-            if (input2.sqrMagnitude > 1f) input2.Normalize();
+            Vector3 flyDir = look * fwd + strafe;
+            if (flyDir.sqrMagnitude > 1f) flyDir.Normalize();
 
             float verticalIn = (up ? 1f : 0f) - (down ? 1f : 0f);
             Vector3 target;
@@ -971,9 +971,9 @@ namespace DragonBorn
                 float speed = (fast ? d.FlyFastSpeed : d.FlySpeed) * mult;
                 float pitch = fwd > 0.2f ? look.y : 0f;
                 float pitchMul = pitch < 0f ? 1f + 0.6f * -pitch : 1f - 0.25f * pitch;
-                target = input2 * (speed * pitchMul) + Vector3.up * (verticalIn * d.FlyVertical * mult);
+                target = flyDir * (speed * pitchMul) + Vector3.up * (verticalIn * d.FlyVertical * mult);
 
-                bool active = input2.sqrMagnitude > 0.01f || verticalIn > 0f;
+                bool active = flyDir.sqrMagnitude > 0.01f || verticalIn > 0f;
                 float drain = active ? fast ? d.FlyFastStamina : d.FlyMoveStamina : d.FlyHoverStamina;
                 if (active && verticalIn <= 0f && pitch < -0.25f)
                     drain *= 0.4f;
@@ -994,7 +994,7 @@ namespace DragonBorn
             }
             else
             {
-                Vector3 glide = input2;
+                Vector3 glide = flyDir;
                 glide.y = 0f;
                 target = glide * (d.FlySpeed * 0.7f * mult);
                 target.y = down ? -7f : -3.5f;

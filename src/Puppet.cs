@@ -303,9 +303,9 @@ namespace DragonBorn
             if (Anim == null) return;
             if (m_params.Count == 0 && m_paramTries < 30) { m_paramTries++; CacheParams(); }
 
-            Vector3 rel2 = player.InverseTransformDirection(velocity);
-            SetFloat(s_forward, rel2.z);
-            SetFloat(s_sideway, rel2.x);
+            Vector3 localVel = player.InverseTransformDirection(velocity);
+            SetFloat(s_forward, localVel.z);
+            SetFloat(s_sideway, localVel.x);
             SetFloat(s_turn, turn);
             SetBool(s_onGround, onGround);
             SetBool(s_inWater, inWater);

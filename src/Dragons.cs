@@ -147,7 +147,7 @@ namespace DragonBorn
         public bool IsUnlocked => string.IsNullOrEmpty(UnlockKey) || Progression.HasKey(UnlockKey);
     }
 
-    internal static class D
+    internal static class DefHelpers
     {
         internal static HitData.DamageModPair Mod(HitData.DamageType type, HitData.DamageModifier mod)
         {
@@ -205,10 +205,10 @@ namespace DragonBorn
                 TakeoffStamina = 6f,
                 MouthOffset = 0.35f,
                 Mouth = new Vector2(1.6f, 1.2f),
-                FxColor = D.Rgb(0.55f, 0.88f, 1f, 1f),
-                FxColor2 = D.Rgb(0.9f, 0.98f, 1f, 1f),
-                AmbientColor1 = D.Rgb(0.85f, 0.95f, 1f, 1f),
-                AmbientColor2 = D.Rgb(0.6f, 0.85f, 1f, 1f),
+                FxColor = DefHelpers.Rgb(0.55f, 0.88f, 1f, 1f),
+                FxColor2 = DefHelpers.Rgb(0.9f, 0.98f, 1f, 1f),
+                AmbientColor1 = DefHelpers.Rgb(0.85f, 0.95f, 1f, 1f),
+                AmbientColor2 = DefHelpers.Rgb(0.6f, 0.85f, 1f, 1f),
                 BodyRadius = 0.9f,
                 PowerEffects = new[] { "GP_Moder" },
                 Stride = 1.2f,
@@ -219,8 +219,8 @@ namespace DragonBorn
                 UnlockKey = null,
                 UnlockText = null,
             };
-            drake.Mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
-            drake.Mods.Add(D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak));
+            drake.Mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
+            drake.Mods.Add(DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak));
             drake.Resistances = new[]
             {
                 "Immune to frost and fall damage",
@@ -253,9 +253,9 @@ namespace DragonBorn
                 Push = 2f,
                 StaminaPerSecond = 10f,
                 MinStamina = 6f,
-                Color1 = D.Rgb(0.6f, 0.85f, 1f, 0.55f),
-                Color2 = D.Rgb(0.9f, 0.97f, 1f, 0.35f),
-                LightColor = D.Rgb(0.55f, 0.8f, 1f, 1f),
+                Color1 = DefHelpers.Rgb(0.6f, 0.85f, 1f, 0.55f),
+                Color2 = DefHelpers.Rgb(0.9f, 0.97f, 1f, 0.35f),
+                LightColor = DefHelpers.Rgb(0.55f, 0.8f, 1f, 1f),
                 Width = 0.8f,
                 Desc = "a cone of biting cold that chills and slows",
             };
@@ -312,10 +312,10 @@ namespace DragonBorn
                 TakeoffStamina = 10f,
                 MouthOffset = 0.8f,
                 Mouth = new Vector2(3f, 1.6f),
-                FxColor = D.Rgb(0.7f, 0.95f, 1f, 1f),
-                FxColor2 = D.Rgb(0.35f, 0.6f, 1f, 1f),
-                AmbientColor1 = D.Rgb(1f, 1f, 1f, 1f),
-                AmbientColor2 = D.Rgb(0.7f, 0.9f, 1f, 1f),
+                FxColor = DefHelpers.Rgb(0.7f, 0.95f, 1f, 1f),
+                FxColor2 = DefHelpers.Rgb(0.35f, 0.6f, 1f, 1f),
+                AmbientColor1 = DefHelpers.Rgb(1f, 1f, 1f, 1f),
+                AmbientColor2 = DefHelpers.Rgb(0.7f, 0.9f, 1f, 1f),
                 BodyRadius = 2f,
                 PowerEffects = new[] { "GP_Moder" },
                 Stride = 2.6f,
@@ -326,8 +326,8 @@ namespace DragonBorn
                 UnlockKey = "defeated_gdking",
                 UnlockText = "Defeat The Elder to unlock",
             };
-            moder.Mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
-            moder.Mods.Add(D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak));
+            moder.Mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
+            moder.Mods.Add(DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak));
             moder.Resistances = new[]
             {
                 "Immune to frost and fall damage",
@@ -361,9 +361,9 @@ namespace DragonBorn
                 Push = 4f,
                 StaminaPerSecond = 13f,
                 MinStamina = 8f,
-                Color1 = D.Rgb(0.6f, 0.85f, 1f, 0.55f),
-                Color2 = D.Rgb(0.9f, 0.97f, 1f, 0.35f),
-                LightColor = D.Rgb(0.55f, 0.8f, 1f, 1f),
+                Color1 = DefHelpers.Rgb(0.6f, 0.85f, 1f, 0.55f),
+                Color2 = DefHelpers.Rgb(0.9f, 0.97f, 1f, 0.35f),
+                LightColor = DefHelpers.Rgb(0.55f, 0.8f, 1f, 1f),
                 Width = 1.5f,
                 Desc = "a storm of frost that chills and slows everything in front of you",
             };
@@ -414,10 +414,10 @@ namespace DragonBorn
                 AuraType = HitData.DamageType.Fire,
                 MouthOffset = 0.9f,
                 Mouth = new Vector2(3.2f, 2.2f),
-                FxColor = D.Rgb(0.35f, 1f, 0.55f, 1f),
-                FxColor2 = D.Rgb(0.9f, 1f, 0.4f, 1f),
-                AmbientColor1 = D.Rgb(0.4f, 1f, 0.5f, 1f),
-                AmbientColor2 = D.Rgb(1f, 0.7f, 0.25f, 1f),
+                FxColor = DefHelpers.Rgb(0.35f, 1f, 0.55f, 1f),
+                FxColor2 = DefHelpers.Rgb(0.9f, 1f, 0.4f, 1f),
+                AmbientColor1 = DefHelpers.Rgb(0.4f, 1f, 0.5f, 1f),
+                AmbientColor2 = DefHelpers.Rgb(1f, 0.7f, 0.25f, 1f),
                 AmbientRise = true,
                 BodyRadius = 2.2f,
                 PowerEffects = new[] { "GP_Fader", "GP_Yagluth" },
@@ -429,9 +429,9 @@ namespace DragonBorn
                 UnlockKey = "defeated_fader",
                 UnlockText = "Defeat Fader to unlock",
             };
-            fader.Mods.Add(D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Immune));
-            fader.Mods.Add(D.Mod(HitData.DamageType.Spirit, HitData.DamageModifier.Resistant));
-            fader.Mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Weak));
+            fader.Mods.Add(DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Immune));
+            fader.Mods.Add(DefHelpers.Mod(HitData.DamageType.Spirit, HitData.DamageModifier.Resistant));
+            fader.Mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Weak));
             fader.Resistances = new[]
             {
                 "Immune to fire and fall damage, resistant to spirit",
@@ -469,9 +469,9 @@ namespace DragonBorn
                 Push = 3f,
                 StaminaPerSecond = 13f,
                 MinStamina = 8f,
-                Color1 = D.Rgb(0.35f, 1f, 0.45f, 0.6f),
-                Color2 = D.Rgb(0.85f, 1f, 0.35f, 0.4f),
-                LightColor = D.Rgb(0.4f, 1f, 0.5f, 1f),
+                Color1 = DefHelpers.Rgb(0.35f, 1f, 0.45f, 0.6f),
+                Color2 = DefHelpers.Rgb(0.85f, 1f, 0.35f, 0.4f),
+                LightColor = DefHelpers.Rgb(0.4f, 1f, 0.5f, 1f),
                 Width = 1.5f,
                 Desc = "a river of green fire that sets enemies ablaze",
             };

@@ -30,7 +30,7 @@ namespace DragonBorn
             if (seman == null || seman.HaveStatusEffect(Blood.GetStableHashCode())) return;
             SE_Stats se = Make(Blood, "Dragon blood", "The cold can't freeze you, falls hurt less and you resist frost.",
                 Util.AnyIcon("DragonTear", "TrophyHatchling"), 0f);
-            se.m_mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Resistant));
+            se.m_mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Resistant));
             se.m_fallDamageModifier = -0.5f;
             seman.AddStatusEffect(se, true);
         }

@@ -256,11 +256,11 @@ namespace DragonBorn
             GUILayout.Space(8f);
         }
 
-        private static string C(string color, string text) { return "<color=" + color + ">" + text + "</color>"; }
+        private static string Colored(string color, string text) { return "<color=" + color + ">" + text + "</color>"; }
 
         private static string ElementColor(DragonDef d) { return d.Breath != null && d.Breath.Element == Element.Fire ? Ember : Ice; }
 
-        private static string Key(KeyCode k) { return C(Gold, Util.KeyName(k)); }
+        private static string Key(KeyCode k) { return Colored(Gold, Util.KeyName(k)); }
 
         // ---------------------------------------------------- draw
 
@@ -300,8 +300,8 @@ namespace DragonBorn
                 GUILayout.BeginVertical();
                 GUILayout.Space(12f);
                 int bosses = Progression.Bosses();
-                string skill = DragonSkill.Available ? "Dragon skill " + C(Gold, DragonSkill.Level(player).ToString("0")) + "     " : "";
-                GUILayout.Label(skill + "Bosses defeated " + C(Gold, bosses.ToString()) + "     Dragon power " + C(Gold, "x" + Combat.DamageMultiplier(player).ToString("0.0")), s_subtitle);
+                string skill = DragonSkill.Available ? "Dragon skill " + Colored(Gold, DragonSkill.Level(player).ToString("0")) + "     " : "";
+                GUILayout.Label(skill + "Bosses defeated " + Colored(Gold, bosses.ToString()) + "     Dragon power " + Colored(Gold, "x" + Combat.DamageMultiplier(player).ToString("0.0")), s_subtitle);
                 GUILayout.EndVertical();
             }
             GUILayout.EndHorizontal();
@@ -345,7 +345,7 @@ namespace DragonBorn
             foreach (DragonDef d in Dragons.All)
             {
                 GUIStyle card = d.Id == s_selected ? s_cardSelected : s_card;
-                string status = d.IsUnlocked ? (dp.Dragon == d.Id ? C(Green, "you are this dragon") : active == d.Id ? C(Green, "your dragon") : C(Grey, "unlocked")) : C(Red, d.UnlockText);
+                string status = d.IsUnlocked ? (dp.Dragon == d.Id ? Colored(Green, "you are this dragon") : active == d.Id ? Colored(Green, "your dragon") : Colored(Grey, "unlocked")) : Colored(Red, d.UnlockText);
                 string label = d.Name + "\n<size=13>" + status + "</size>";
                 Rect r = GUILayoutUtility.GetRect(new GUIContent(label), card, GUILayout.Height(64f), GUILayout.ExpandWidth(true));
                 if (GUI.Button(r, label, card)) { s_selected = d.Id; s_scroll = Vector2.zero; }
@@ -359,7 +359,7 @@ namespace DragonBorn
                 }
             }
             GUILayout.Space(10f);
-            GUILayout.Label(C(Gold, "Dragon blood") + C(Grey, " - always active"), s_header);
+            GUILayout.Label(Colored(Gold, "Dragon blood") + Colored(Grey, " - always active"), s_header);
             GUILayout.Label("The cold can't freeze you, falls hurt less and you resist frost - even in viking shape.", s_small);
             GUILayout.FlexibleSpace();
             GUILayout.Label(Key(DragonBornPlugin.TransformKey.Value) + " transform    hold " + Key(DragonBornPlugin.TransformKey.Value) + " switch    " + Key(DragonBornPlugin.MenuKey.Value) + " menu", s_small);
@@ -390,7 +390,7 @@ namespace DragonBorn
             GUILayout.Space(10f);
             GUILayout.BeginVertical();
             GUILayout.Space(12f);
-            GUILayout.Label(C(el, d.Title), s_body);
+            GUILayout.Label(Colored(el, d.Title), s_body);
             GUILayout.EndVertical();
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
@@ -398,41 +398,41 @@ namespace DragonBorn
 
             if (!d.IsUnlocked)
             {
-                GUILayout.Label(C(Red, d.UnlockText + " - a new dragon awakens in your blood with every great victory."), s_body);
+                GUILayout.Label(Colored(Red, d.UnlockText + " - a new dragon awakens in your blood with every great victory."), s_body);
             }
 
             // bonuses
             float mult = Progression.HealthScale(Progression.Bosses()) * (1f + DragonSkill.HealthBonus(p)) * Mathf.Max(0f, DragonBornPlugin.HealthMultiplier.Value);
             var stats = new List<string>();
-            stats.Add(C(Green, "+" + Mathf.RoundToInt(d.BaseHp * mult)) + " health");
-            stats.Add(C(Green, "+" + Mathf.RoundToInt(d.Armor * mult)) + " armor");
-            if (Mathf.Abs(d.Speed) > 0.001f) stats.Add(C(d.Speed > 0f ? Green : Red, (d.Speed > 0f ? "+" : "") + Mathf.RoundToInt(d.Speed * 100f) + "%") + " speed");
-            if (d.Carry > 0f) stats.Add(C(Green, "+" + Mathf.RoundToInt(d.Carry)) + " carry weight");
-            stats.Add(d.Flying ? C(Ice, "flies") : C(Grey, "grounded"));
+            stats.Add(Colored(Green, "+" + Mathf.RoundToInt(d.BaseHp * mult)) + " health");
+            stats.Add(Colored(Green, "+" + Mathf.RoundToInt(d.Armor * mult)) + " armor");
+            if (Mathf.Abs(d.Speed) > 0.001f) stats.Add(Colored(d.Speed > 0f ? Green : Red, (d.Speed > 0f ? "+" : "") + Mathf.RoundToInt(d.Speed * 100f) + "%") + " speed");
+            if (d.Carry > 0f) stats.Add(Colored(Green, "+" + Mathf.RoundToInt(d.Carry)) + " carry weight");
+            stats.Add(d.Flying ? Colored(Ice, "flies") : Colored(Grey, "grounded"));
             GUILayout.Label("STATS", s_header);
             GUILayout.Label("  " + string.Join("     ", stats.ToArray()), s_body);
 
             if (!string.IsNullOrEmpty(d.PassiveName))
             {
                 GUILayout.Label("PASSIVE", s_header);
-                GUILayout.Label("  " + C(el, d.PassiveName) + " - " + d.PassiveText, s_body);
+                GUILayout.Label("  " + Colored(el, d.PassiveName) + " - " + d.PassiveText, s_body);
             }
 
             GUILayout.Label("ABILITIES", s_header);
             if (d.Primary != null)
-                GUILayout.Label("  " + C(Gold, "Left mouse") + "  " + C(el, d.Primary.Name) + " - " + d.Primary.Desc + C(Grey, "  (" + Mathf.RoundToInt(d.Primary.Stamina) + " stamina)"), s_body);
+                GUILayout.Label("  " + Colored(Gold, "Left mouse") + "  " + Colored(el, d.Primary.Name) + " - " + d.Primary.Desc + Colored(Grey, "  (" + Mathf.RoundToInt(d.Primary.Stamina) + " stamina)"), s_body);
             if (d.Breath != null)
-                GUILayout.Label("  " + C(Gold, "Hold right mouse") + "  " + C(el, d.Breath.Name) + " - " + d.Breath.Desc + C(Grey, "  (" + Mathf.RoundToInt(d.Breath.StaminaPerSecond) + " stamina/s, " + Mathf.RoundToInt(d.Breath.Range) + " m)"), s_body);
+                GUILayout.Label("  " + Colored(Gold, "Hold right mouse") + "  " + Colored(el, d.Breath.Name) + " - " + d.Breath.Desc + Colored(Grey, "  (" + Mathf.RoundToInt(d.Breath.StaminaPerSecond) + " stamina/s, " + Mathf.RoundToInt(d.Breath.Range) + " m)"), s_body);
             if (d.Roar != null)
-                GUILayout.Label("  " + C(Gold, "Middle mouse") + "  " + C(el, d.Roar.Name) + " - " + d.Roar.Desc + C(Grey, "  (" + Mathf.RoundToInt(d.Roar.Cooldown) + " s cooldown)"), s_body);
+                GUILayout.Label("  " + Colored(Gold, "Middle mouse") + "  " + Colored(el, d.Roar.Name) + " - " + d.Roar.Desc + Colored(Grey, "  (" + Mathf.RoundToInt(d.Roar.Cooldown) + " s cooldown)"), s_body);
             if (d.Dive != null)
-                GUILayout.Label("  " + C(Gold, "Middle mouse in the air") + "  " + C(el, d.Dive.Name) + " - " + d.Dive.Desc + C(Grey, "  (" + Mathf.RoundToInt(d.Dive.Stamina) + " stamina)"), s_body);
+                GUILayout.Label("  " + Colored(Gold, "Middle mouse in the air") + "  " + Colored(el, d.Dive.Name) + " - " + d.Dive.Desc + Colored(Grey, "  (" + Mathf.RoundToInt(d.Dive.Stamina) + " stamina)"), s_body);
             if (d.Flying)
-                GUILayout.Label("  " + C(Gold, "Jump twice") + "  " + C(el, "Flight") + " - Jump / Crouch to rise and sink, Run to fly fast, look down to swoop", s_body);
+                GUILayout.Label("  " + Colored(Gold, "Jump twice") + "  " + Colored(el, "Flight") + " - Jump / Crouch to rise and sink, Run to fly fast, look down to swoop", s_body);
 
             GUILayout.Label("NATURE", s_header);
             foreach (string n in d.Resistances)
-                GUILayout.Label("  " + C(el, "*") + "  " + n, s_body);
+                GUILayout.Label("  " + Colored(el, "*") + "  " + n, s_body);
         }
 
         private static void DrawDragonButtons(Player p, DragonPlayer dp, DragonDef d, DragonId active)
@@ -520,8 +520,8 @@ namespace DragonBorn
             look.Size = Slider("Size", look.Size, 0.85f, 1.2f, Mathf.RoundToInt(look.Size * 100f).ToString() + "%");
 
             GUILayout.Space(6f);
-            GUILayout.Label(dp.Dragon == target.Id ? C(Green, "You are this dragon - the changes show right away.") : C(Grey, "Become the " + target.Name + " to see the changes live."), s_small);
-            GUILayout.Label(C(Grey, "Colors use the game's own creature tinting. Your Dragon skill makes your dragon grow on top of the size you pick here."), s_small);
+            GUILayout.Label(dp.Dragon == target.Id ? Colored(Green, "You are this dragon - the changes show right away.") : Colored(Grey, "Become the " + target.Name + " to see the changes live."), s_small);
+            GUILayout.Label(Colored(Grey, "Colors use the game's own creature tinting. Your Dragon skill makes your dragon grow on top of the size you pick here."), s_small);
             GUILayout.EndScrollView();
 
             if (!look.SameColor(before) || Mathf.Abs(look.Size - before.Size) > 0.0005f)
@@ -545,7 +545,7 @@ namespace DragonBorn
             float v = GUILayout.HorizontalSlider(value, min, max, GUILayout.ExpandWidth(true));
             GUILayout.EndVertical();
             GUILayout.Space(10f);
-            GUILayout.Label(C(Gold, shown), s_body, GUILayout.Width(60f));
+            GUILayout.Label(Colored(Gold, shown), s_body, GUILayout.Width(60f));
             GUILayout.EndHorizontal();
             return Mathf.Abs(v - value) > 0.0001f ? Mathf.Round(v * 100f) / 100f : value;
         }
@@ -560,18 +560,18 @@ namespace DragonBorn
             ControlRow(Key(t) + " (tap)", "become a dragon / turn back");
             ControlRow(Key(t) + " (hold)", "switch to your next dragon");
             ControlRow(Key(DragonBornPlugin.MenuKey.Value), "this menu");
-            ControlRow(C(Gold, "Left mouse"), "dragon attack (spit, ice barrage, claw slam)");
-            ControlRow(C(Gold, "Hold right mouse"), "breath - frost or fire as long as your stamina lasts");
-            ControlRow(C(Gold, "Middle mouse"), "roar on the ground, dive bomb in the air");
-            ControlRow(C(Gold, "Jump, then Jump"), "take off (Drake and Moder)");
-            ControlRow(C(Gold, "Jump / Crouch"), "fly up / down");
-            ControlRow(C(Gold, "Run"), "fast flight (more stamina)");
-            ControlRow(C(Gold, "Look down"), "swoop: diving forward is faster and costs little stamina");
+            ControlRow(Colored(Gold, "Left mouse"), "dragon attack (spit, ice barrage, claw slam)");
+            ControlRow(Colored(Gold, "Hold right mouse"), "breath - frost or fire as long as your stamina lasts");
+            ControlRow(Colored(Gold, "Middle mouse"), "roar on the ground, dive bomb in the air");
+            ControlRow(Colored(Gold, "Jump, then Jump"), "take off (Drake and Moder)");
+            ControlRow(Colored(Gold, "Jump / Crouch"), "fly up / down");
+            ControlRow(Colored(Gold, "Run"), "fast flight (more stamina)");
+            ControlRow(Colored(Gold, "Look down"), "swoop: diving forward is faster and costs little stamina");
 
             GUILayout.Label("TIPS", s_header);
-            Tip("Your " + C(Gold, "Dragon skill") + " grows while you fight and fly as a dragon: more damage and health, cheaper flight and breath, and a bigger dragon.");
+            Tip("Your " + Colored(Gold, "Dragon skill") + " grows while you fight and fly as a dragon: more damage and health, cheaper flight and breath, and a bigger dragon.");
             Tip("Every boss you defeat makes your dragons stronger - Moder and Fader awaken as new dragons.");
-            Tip("Roar to stagger everything around you and fill yourself with " + C(Gold, "Dragon's fury") + " (+25% damage).");
+            Tip("Roar to stagger everything around you and fill yourself with " + Colored(Gold, "Dragon's fury") + " (+25% damage).");
             Tip("Out of stamina in the air? You glide down safely. Get your stamina back and press Jump to flap again.");
             Tip("Wild Drakes are your kin while you are a dragon - they leave you alone.");
             Tip("Frost dragons are weak to fire, Fader is weak to frost. Pick the right dragon for the land you fight in.");
@@ -593,6 +593,6 @@ namespace DragonBorn
             GUILayout.EndHorizontal();
         }
 
-        private static void Tip(string text) { GUILayout.Label("  " + C(Gold, "*") + "  " + text, s_body); }
+        private static void Tip(string text) { GUILayout.Label("  " + Colored(Gold, "*") + "  " + text, s_body); }
     }
 }

@@ -282,7 +282,7 @@ namespace DragonBorn
             Vector3 dir;
             try
             {
-                dir = ((Humanoid)p).GetAimDir(origin);
+                dir = p.GetAimDir(origin);
             }
             catch
             {

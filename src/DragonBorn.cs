@@ -270,8 +270,7 @@ namespace DragonBorn
                 if (m_core != null) { m_core.Stop(true, ParticleSystemStopBehavior.StopEmitting); }
                 if (m_mist != null) { m_mist.Stop(true, ParticleSystemStopBehavior.StopEmitting); }
                 if (m_light != null) { m_light.enabled = false; }
-                GameObject root = m_root;
-                UnityEngine.Object.Destroy(root, 1.4f);
+                UnityEngine.Object.Destroy(m_root, 1.4f);
             }
             catch (Exception e)
             {

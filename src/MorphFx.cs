@@ -82,8 +82,7 @@ internal static class MorphFx
         {
             if (s_dot != null) return s_dot;
             const int W = 64;
-            var tex = new Texture2D(W, W, TextureFormat.RGBA32, false) { name = "DragonBorn_Dot", hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp };
-            s_dot = tex;
+            s_dot = new Texture2D(W, W, TextureFormat.RGBA32, false) { name = "DragonBorn_Dot", hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp };
             var px = new Color[W * W];
             for (int y = 0; y < W; y++)
             {

@@ -69,7 +69,7 @@ namespace DragonBorn
     }
 
     /// Everything the plugin needs to know about one creature prefab: its attacks, its sounds,
-    /// how it walks and how close is close enough to an enemy.
+    /// how it walks and how far a footless one goes between steps.
     internal class CreatureInfo
     {
         public GameObject Prefab;
@@ -96,7 +96,7 @@ namespace DragonBorn
         public readonly List<FootStep.StepEffect> Steps = new List<FootStep.StepEffect>();
         public readonly List<string> Feet = new List<string>();
 
-        /// How close a creature has to get to an enemy.
+        /// How far a footless creature goes between two steps.
         public float FootlessDistance = 1.5f;
     }
 }

@@ -265,8 +265,8 @@ namespace DragonBorn
                 }
                 if (ca != null)
                 {
-                    Fx.Play(ca.HitEffect, point, Quaternion.identity, null, 1f, 12f);
-                    Fx.Play(ca.ItemHitEffect, point, Quaternion.identity, null, 1f, 12f);
+                    Fx.Play(ca.HitEffect, point, Quaternion.identity, null, 1f, Fx.MaxLifetime);
+                    Fx.Play(ca.ItemHitEffect, point, Quaternion.identity, null, 1f, Fx.MaxLifetime);
                 }
             }
             if (def.Push >= 50f || (any && def.Blunt > 0f))
@@ -412,8 +412,8 @@ namespace DragonBorn
                 }
                 if (ca != null)
                 {
-                    Fx.Play(ca.HitEffect, point, Quaternion.identity, null, 1f, 12f);
-                    Fx.Play(ca.ItemHitEffect, point, Quaternion.identity, null, 1f, 12f);
+                    Fx.Play(ca.HitEffect, point, Quaternion.identity, null, 1f, Fx.MaxLifetime);
+                    Fx.Play(ca.ItemHitEffect, point, Quaternion.identity, null, 1f, Fx.MaxLifetime);
                 }
                 if (blocked || d != null)
                 {

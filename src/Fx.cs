@@ -9,7 +9,7 @@ namespace DragonBorn
     // a no-op on headless servers.
     internal static class Fx
     {
-        private const float MaxLifetime = 12f;
+        internal const float MaxLifetime = 12f;
 
         private static readonly Dictionary<GameObject, bool> s_safe
             = new Dictionary<GameObject, bool>();

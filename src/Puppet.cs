@@ -458,7 +458,7 @@ namespace DragonBorn
             if (!flying)
             {
                 if (m_wasGrounded && !onGround && velocity.y > 2.5f)
-                    Fx.Play(Info.Jump, Root.transform.position, Root.transform.rotation, null, 1f, 12f);
+                    Fx.Play(Info.Jump, Root.transform.position, Root.transform.rotation, null, 1f, Fx.MaxLifetime);
                 if (!m_wasGrounded && onGround && m_airTime > 0.45f) Step(null, true);
             }
             m_airTime = onGround ? 0f : m_airTime + dt;
@@ -469,14 +469,14 @@ namespace DragonBorn
             {
                 m_idleTimer = 0f;
                 if (UnityEngine.Random.value < Mathf.Max(0.4f, Info.IdleChance))
-                    Fx.Play(Info.Idle, HeadPos, Root.transform.rotation, Root.transform, 1f, 12f);
+                    Fx.Play(Info.Idle, HeadPos, Root.transform.rotation, Root.transform, 1f, Fx.MaxLifetime);
             }
 
             float h = player.GetHealth();
             if (m_lastHealth >= 0f && h < m_lastHealth - 0.5f && Time.time - m_lastHurt > 0.35f)
             {
                 m_lastHurt = Time.time;
-                Fx.Play(Info.Hit, HeadPos, Root.transform.rotation, null, 1f, 12f);
+                Fx.Play(Info.Hit, HeadPos, Root.transform.rotation, null, 1f, Fx.MaxLifetime);
             }
             m_lastHealth = h;
         }
@@ -484,14 +484,14 @@ namespace DragonBorn
         internal void PlayRoarSound()
         {
             if (Root == null || Info == null || !DragonBornPlugin.DragonSounds.Value) return;
-            if (Fx.HasEffects(Info.Alert)) { Fx.Play(Info.Alert, HeadPos, Root.transform.rotation, Root.transform, 1f, 12f); return; }
-            Fx.Play(Info.Idle, HeadPos, Root.transform.rotation, Root.transform, 1f, 12f);
+            if (Fx.HasEffects(Info.Alert)) { Fx.Play(Info.Alert, HeadPos, Root.transform.rotation, Root.transform, 1f, Fx.MaxLifetime); return; }
+            Fx.Play(Info.Idle, HeadPos, Root.transform.rotation, Root.transform, 1f, Fx.MaxLifetime);
         }
 
         internal void PlayWings()
         {
             if (Root == null || Info == null || !DragonBornPlugin.DragonSounds.Value) return;
-            Fx.Play(Info.Jump, Root.transform.position, Root.transform.rotation, null, 1f, 12f);
+            Fx.Play(Info.Jump, Root.transform.position, Root.transform.rotation, null, 1f, Fx.MaxLifetime);
         }
 
         internal void Land() { m_lastStep = 0f; Step(null, true); }
@@ -533,7 +533,7 @@ namespace DragonBorn
             if (effect == null && land) effect = BestStep(FootStep.MotionType.Run);
             if (effect == null || effect.m_effectPrefabs == null) return;
             foreach (GameObject pf in effect.m_effectPrefabs)
-                if (pf != null) Fx.Spawn(pf, pos, Quaternion.identity, null, 1f, 12f);
+                if (pf != null) Fx.Spawn(pf, pos, Quaternion.identity, null, 1f, Fx.MaxLifetime);
         }
 
         // The creature's step effect for this motion on ordinary ground (or water); otherwise the first one for the motion.
@@ -565,7 +565,7 @@ namespace DragonBorn
             if (prefab == null) return;
             Transform at = !string.IsNullOrEmpty(e.stringParameter) ? Utils.FindChild(Model.transform, e.stringParameter) : null;
             if (at == null) at = Model.transform;
-            Fx.Spawn(prefab, at.position, at.rotation, null, EffectiveScale, 12f);
+            Fx.Spawn(prefab, at.position, at.rotation, null, EffectiveScale, Fx.MaxLifetime);
         }
 
         internal void OnAttachEvent(AnimationEvent e)
@@ -575,7 +575,7 @@ namespace DragonBorn
             if (prefab == null || string.IsNullOrEmpty(e.stringParameter)) return;
             Transform bone = Utils.FindChild(Model.transform, e.stringParameter);
             if (bone == null) return;
-            GameObject go = Fx.Spawn(prefab, bone.position, bone.rotation, null, 1f, 12f);
+            GameObject go = Fx.Spawn(prefab, bone.position, bone.rotation, null, 1f, Fx.MaxLifetime);
             if (go == null) return;
             go.transform.SetParent(bone, false);
             go.transform.localPosition = Vector3.zero;

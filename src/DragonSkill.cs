@@ -123,7 +123,7 @@ namespace DragonBorn
         internal static float StaminaSaving(Player p) { return 0.35f * Factor(p); }    // -35% cost
         internal static float Growth(Player p) { return 1f + 0.15f * Factor(p); }      // +15% size
 
-        // Admin button: set the level directly and clear the accumulator.
+        // The admin console command (dragonborn skill N): set the level directly and clear the accumulator.
         internal static bool SetLevel(Player p, float level)
         {
             if (p == null || !Available || p.m_skills == null) return false;
